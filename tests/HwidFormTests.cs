@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using NordeTiaLicenseTools;
@@ -24,7 +23,7 @@ public class HwidFormTests
     {
         foreach (Control c in parent.Controls)
         {
-            Control found = c.Text == text && (c is ButtonBase || c is ComboBox) ? c : Find(c, text);
+            Control found = c.Text == text && c is ButtonBase ? c : Find(c, text);
             if (found != null)
                 return found;
         }
