@@ -228,10 +228,10 @@ public class HwidFormTests
                 Field<TextBox>(form, "_customer").Text = "Jo Ann!";
                 string name = Save(form, folder);
                 Assert.Matches("^FerrariSDx_HwidInfo_JoAnn_" + LicenseCommon.CurrentHwid().Replace("-", "").Substring(0, 8) + @"_\d{8}_\d{4}\.txt$", name);
-                byte[] bytes = File.ReadAllBytes(Path.Combine(folder, name));
-                Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
-                Assert.Contains("Customer name: Jo Ann!", File.ReadAllText(Path.Combine(folder, name)));
-                Assert.Contains("Information saved: " + Path.Combine(folder, name), Field<TextBox>(form, "_infoBox").Text);
+                string path = Path.Combine(folder, name);
+                Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(path).Take(3));
+                Assert.Contains("Customer name: Jo Ann!", File.ReadAllText(path));
+                Assert.Contains("Information saved: " + path, Field<TextBox>(form, "_infoBox").Text);
             }
         }
         finally
