@@ -1,11 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using NordeTiaLicenseTools;
 namespace NordeTiaLicenseTools
 {
 internal sealed class HwidForm : Form
