@@ -97,7 +97,7 @@ internal sealed class HwidForm : Form
         AddRow(root, 5, "Country", _country, 32);
 
         _product.DropDownStyle = ComboBoxStyle.DropDownList;
-        _product.Items.AddRange(LicenseCommon.ProductList.Cast<object>().ToArray());
+        _product.Items.AddRange(LicenseCommon.ProductList);
         // The index is set before the handler below is attached, so the first product does not
         // pre-tick any models or add-ons at startup. This line throws if ProductList is empty.
         _product.SelectedIndex = 0;
