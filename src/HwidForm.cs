@@ -149,7 +149,7 @@ internal sealed class HwidForm : Form
         hwidButtons.FlowDirection = FlowDirection.LeftToRight;
         hwidButtons.WrapContents = false;
         Button copyBtn = MakeButton("Copy Main HWID", 125);
-        Button copyAll = MakeButton("Copy All IDs", 105);
+        Button copyAllIdsBtn = MakeButton("Copy All IDs", 105);
         Button refreshBtn = MakeButton("Refresh", 90);
         copyBtn.Click += delegate
         {
@@ -158,7 +158,7 @@ internal sealed class HwidForm : Form
                 SetInfo("Ferrari SDx HWID copied to clipboard.");
             });
         };
-        copyAll.Click += delegate
+        copyAllIdsBtn.Click += delegate
         {
             RunWithProgress("Copying machine IDs...", () => {
                 Clipboard.SetText(BuildMachineIdText());
@@ -173,7 +173,7 @@ internal sealed class HwidForm : Form
             });
         };
         hwidButtons.Controls.Add(copyBtn);
-        hwidButtons.Controls.Add(copyAll);
+        hwidButtons.Controls.Add(copyAllIdsBtn);
         hwidButtons.Controls.Add(refreshBtn);
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
         root.Controls.Add(new Label(), 0, 15);
