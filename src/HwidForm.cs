@@ -154,6 +154,13 @@ internal sealed class HwidForm : Form
         copyBtn.Click += delegate
         {
             RunWithProgress("Copying main HWID...", () => {
+                // Clipboard.SetText rejects empty text, and the box is empty when the main HWID
+                // failed to load.
+                if (string.IsNullOrEmpty(_hwidBox.Text))
+                {
+                    SetInfo("No Ferrari SDx HWID to copy.");
+                    return;
+                }
                 Clipboard.SetText(_hwidBox.Text);
                 SetInfo("Ferrari SDx HWID copied to clipboard.");
             });
@@ -168,8 +175,7 @@ internal sealed class HwidForm : Form
         refreshBtn.Click += delegate
         {
             RunWithProgress("Refreshing HWID information...", () => {
-                RefreshHwids();
-                SetInfo("HWID information refreshed.");
+                SetInfo(RefreshHwids() ?? "HWID information refreshed.");
             });
         };
         hwidButtons.Controls.Add(copyBtn);
@@ -229,8 +235,7 @@ internal sealed class HwidForm : Form
         Shown += delegate
         {
             RunWithProgress("Loading HWID information...", () => {
-                RefreshHwids();
-                SetInfo("Send this HWID TXT to SelsaNex Support: " + SupportEmail + ". License file: FerrariSDxJ2534.lic next to NordeTiaSDxJ2534.App.exe.");
+                SetInfo(RefreshHwids() ?? "Send this HWID TXT to SelsaNex Support: " + SupportEmail + ". License file: FerrariSDxJ2534.lic next to NordeTiaSDxJ2534.App.exe.");
             });
         };
     }
@@ -566,8 +571,12 @@ internal sealed class HwidForm : Form
         }
     }
 
-    private void RefreshHwids()
+    /// <summary>
+    /// Returns the main HWID failure message, or null when the main HWID was read.
+    /// </summary>
+    private string RefreshHwids()
     {
+        string error = null;
         try
         {
             _hwidBox.Text = LicenseCommon.CurrentHwid();
@@ -575,10 +584,8 @@ internal sealed class HwidForm : Form
         catch (Exception ex)
         {
             _hwidBox.Text = string.Empty;
-            // SetInfo rebuilds the report from the boxes as they are now, so the CPU and storage
-            // boxes still hold their previous values here. Every caller calls SetInfo again right
-            // after RefreshHwids, which replaces this failure message in the info box.
-            SetInfo("Failed to generate main HWID: " + ex.Message);
+            // The caller shows this in place of its own status, once all three boxes are read.
+            error = "Failed to generate main HWID: " + ex.Message;
         }
 
         try
@@ -600,6 +607,7 @@ internal sealed class HwidForm : Form
         {
             _storageHwidBox.Text = "DISK-HWID-ERROR: " + ex.Message;
         }
+        return error;
     }
 
     private string BuildMachineIdText()

@@ -115,6 +115,10 @@ public class HwidFormTests
             Assert.Equal(ids[0], Clipboard.GetText());
             Click(form, "Copy All IDs");
             Assert.Equal("Ferrari SDx HWID: " + ids[0] + Environment.NewLine + "CPU HWID: " + ids[1] + Environment.NewLine + "HDD / SSD HWID: " + ids[2], Clipboard.GetText());
+
+            Field<TextBox>(form, "_hwidBox").Text = string.Empty;
+            Click(form, "Copy Main HWID");
+            Assert.Contains("No Ferrari SDx HWID to copy.", Field<TextBox>(form, "_infoBox").Text);
         }
     }
 
